@@ -1,0 +1,46 @@
+using System;
+
+using System.Runtime.Serialization.Json;
+
+using System.Security.Cryptography.X509Certificates;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.IO.Compression;
+using System.Threading;
+
+using Microsoft.Win32;
+
+
+namespace GartaBex
+{
+    class SimpleMutex : IDisposable
+	{
+		Mutex mutex;
+
+		public SimpleMutex(String name)
+		{
+			// Blocks until the lock is held, so the object owns it from construction.
+			mutex = new Mutex(false, name); mutex.WaitOne();
+		}
+
+		~SimpleMutex() { Dispose(false); }
+
+		protected void Dispose(bool disposing)
+		{
+			if (mutex != null)
+			{
+				try { mutex.ReleaseMutex(); mutex.Close(); } catch { }
+				// Clearing the field makes any later Close, Dispose or finalizer call do nothing.
+				mutex = null;
+			}
+		}
+
+		public void Close() { ((IDisposable)this).Dispose(); }
+
+		void IDisposable.Dispose() 
+		{ 
+			Dispose(true); 
+			GC.SuppressFinalize(this); 
+		}
+	}
+}
