@@ -87,6 +87,7 @@ namespace PromoPRNTClient
 		{
 			bool bRet = false;
 			string url = @"https://dashboard.starcloudservices.com/login";
+			url = Environment.GetEnvironmentVariable("SCS_LOGIN_URL") ?? url;
 			HttpWebResponse response = null;
 
 			try
