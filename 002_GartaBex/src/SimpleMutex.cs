@@ -19,8 +19,8 @@ namespace GartaBex
 
 		public SimpleMutex(String name)
 		{
-			// Blocks until the lock is held, so the object owns it from construction.
-			mutex = new Mutex(false, name); mutex.WaitOne();
+			// Blocks until the lock is held, so the object owns it from construction; a lock abandoned by a dead owner is held too.
+			mutex = new Mutex(false, name); try { mutex.WaitOne(); } catch (AbandonedMutexException) { }
 		}
 
 		~SimpleMutex() { Dispose(false); }

@@ -20,6 +20,10 @@ namespace PromoPRNTClient.Tests
 			first.Close();
 			Assert.True(second.Join(5000));
 			first.Close();
+			Thread abandoning = new Thread(() => new Mutex(false, name).WaitOne());
+			abandoning.Start();
+			abandoning.Join();
+			new SimpleMutex(name).Close();
 		}
 
 		[Fact]
