@@ -11,7 +11,7 @@ namespace GartaBex
 		private string name;
 		private HttpClient client;
 
-		public void UpdateConfiguration001(string name, ScsSetting setting)
+		public void UpdateConfiguration(string name, ScsSetting setting)
 		{
 			this.name = name;
 			using (new SimpleMutex("GartaBex"))
@@ -22,7 +22,7 @@ namespace GartaBex
 			}
 		}
 
-		public void CreateDeviceClient001()
+		public void CreateDeviceClient()
 		{
 			string url;
 			using (new SimpleMutex("GartaBex"))
@@ -36,7 +36,7 @@ namespace GartaBex
 			client.Send(new HttpRequestMessage(HttpMethod.Put, "devices/" + name)).EnsureSuccessStatusCode();
 		}
 
-		public void CloseDeviceClient001()
+		public void CloseDeviceClient()
 		{
 			client.Send(new HttpRequestMessage(HttpMethod.Delete, "devices/" + name));
 			client.Dispose();

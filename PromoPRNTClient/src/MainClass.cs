@@ -152,8 +152,8 @@ namespace PromoPRNTClient
 								Console.WriteLine("DeviceClient Start");
 								foreach (KeyValuePair<string, ScsSetting> item in scsDict)
 								{
-									scsFunctions[loop].UpdateConfiguration001(item.Key, item.Value); // Applies the setting read from the file
-									scsFunctions[loop].CreateDeviceClient001();
+									scsFunctions[loop].UpdateConfiguration(item.Key, item.Value); // Applies the setting read from the file
+									scsFunctions[loop].CreateDeviceClient();
 									loop++;
 								}
 							}
@@ -177,7 +177,7 @@ namespace PromoPRNTClient
 
 				foreach (KeyValuePair<string, ScsSetting> item in scsDict)
 				{
-					scsFunctions[loop].CloseDeviceClient001();
+					scsFunctions[loop].CloseDeviceClient();
 					loop++;
 				}
 
