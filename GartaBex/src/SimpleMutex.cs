@@ -1,15 +1,5 @@
 using System;
-
-using System.Runtime.Serialization.Json;
-
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.IO.Compression;
 using System.Threading;
-
-using Microsoft.Win32;
-
 
 namespace GartaBex
 {
