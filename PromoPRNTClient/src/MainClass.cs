@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using GartaBex;
 using System.Security.Cryptography;
@@ -116,12 +115,9 @@ namespace PromoPRNTClient
 		{
 			string cText = String.Empty;
 
-			int blockSize = 128;
-			int keySize = 128;
-
 			AesCryptoServiceProvider aesProvider = new AesCryptoServiceProvider();
-			aesProvider.BlockSize = blockSize;
-			aesProvider.KeySize = keySize;
+			aesProvider.BlockSize = 128;
+			aesProvider.KeySize = 128;
 			aesProvider.Mode = CipherMode.CBC;
 			aesProvider.Padding = PaddingMode.PKCS7;
 			aesProvider.IV = System.Text.Encoding.UTF8.GetBytes("FDECBA8967452310");
